@@ -14,8 +14,6 @@ using ArcGIS.Desktop.Mapping;
 
 using com.nordenia.tool.message;
 
-using renvalio.core.geospatial;
-using renvalio.core.gpath;
 
 using renvalio.mapping3d.sdk.viewer;
 

@@ -4,8 +4,8 @@ using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Mapping;
 
-using orbitgt.mapping3d.sdk.viewer;
-using com.orbitgis.tool.message;
+using renvalio.mapping3d.sdk.viewer;
+using com.nordenia.tool.message;
 
 namespace plugin_3dm_arcgispro
 {

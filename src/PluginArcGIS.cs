@@ -9,9 +9,9 @@ using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Mapping.Events;
 
-using OrbitGT.Mapping3D.SDK;
-using orbitgt.mapping3d.sdk.viewer;
-using com.orbitgis.tool.message;
+using renvalio.mapping3d.sdk;
+using renvalio.mapping3d.sdk.viewer;
+using com.nordenia.tool.message;
 
 namespace plugin_3dm_arcgispro
 {

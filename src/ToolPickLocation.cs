@@ -8,11 +8,10 @@ using System.Windows.Input;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Framework.Controls;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Mapping;
 
-using orbitgt.mapping3d.sdk.viewer;
+using renvalio.mapping3d.sdk.viewer;
 
 namespace plugin_3dm_arcgispro
 {

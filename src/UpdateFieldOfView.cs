@@ -1,7 +1,7 @@
 using System;
 
-using orbitgt.mapping3d.sdk.viewer;
-using com.orbitgis.tool.message;
+using renvalio.mapping3d.sdk.viewer;
+using com.nordenia.tool.message;
 
 namespace plugin_3dm_arcgispro
 {

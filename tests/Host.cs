@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Framework;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
+using ArcGIS.Desktop.Mapping;
+using com.nordenia.tool.message;
+using plugin_3dm_arcgispro;
+using renvalio.mapping3d.sdk.viewer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace tests
+{
+    /// <summary>
+    /// Plays ArcGIS Pro: loads the add-in from its Config.daml, opens a World Mercator map view and
+    /// clicks the add-in's buttons.
+    /// </summary>
+    static class Host
+    {
+        internal static readonly SpatialReference WGS84 = SpatialReferenceBuilder.CreateSpatialReference(4326);
+        internal static readonly SpatialReference Mercator = SpatialReferenceBuilder.CreateSpatialReference(3395);
+        internal static readonly string AppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ExampleVendor");
+        private static bool loaded = false;
+
+        /// <summary>
+        /// Starts a new plugin by a click of ButtonPlugin with this config file and map, and returns its viewer.
+        /// </summary>
+        internal static Viewer3DM Start(string config = "", bool keepAppState = false, params Layer[] layers)
+        {
+            if (!loaded) FrameworkApplication.LoadAddIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.daml"));
+            loaded = true;
+            if (PluginArcGIS.INSTANCE != null) PluginArcGIS.INSTANCE.Close();
+            PluginArcGIS.INSTANCE = null;
+            Message.setLogFile(null);
+            File.WriteAllText("C:\\plugins\\plugin_arcpro.ini", config);
+            if (!keepAppState) File.Delete(Path.Combine(AppData, "arcgispro_3dmc_app_state.ini"));
+            MapView.Active = new MapView(new Map(Mercator, layers), new Envelope(0, 0, 1000000, 1000000, Mercator), 1000, 1000);
+            Click("ButtonPlugin");
+            return Viewer3DM.Current;
+        }
+
+        /// <summary>
+        /// Clicks the button and waits until ArcGIS Pro's worker thread has done what the click queued.
+        /// </summary>
+        internal static void Click(string button)
+        {
+            Assert.True(FrameworkApplication.Click("plugin_3dm_arcgispro_" + button));
+            QueuedTask.Run(() => { }).Wait();
+        }
+
+        internal static void Until(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        internal static string Log()
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(AppData, "arcgispro_3dmc_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+    }
+}
