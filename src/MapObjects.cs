@@ -127,11 +127,11 @@ namespace plugin_3dm_arcgispro
 
 
     /// <summary>
-    /// The order matches the overlay constructor: point, then line, then area. A point with a
+    /// The priority matches the overlay constructor: area, then line, then point. A point with a
     /// symbol path is drawn as a screen-sized polygon.
     /// </summary>
     public static Geometry GetMapObjectGeometry(MapObject mapObject, MapView mapView)
-    { if (mapObject.spatialPoint!= null)
+    { if (mapObject.spatialPoint!= null && mapObject.spatialLine== null && mapObject.spatialArea== null)
       { if (mapObject.symbolPath!= null)
         { return GetSymbolPathGeometry(mapObject, mapView);
         }
@@ -144,7 +144,7 @@ namespace plugin_3dm_arcgispro
           return GeometryEngine.Instance.Project(mapPoint, MapObjects.HOST_CRS);
         }
       }
-      else if (mapObject.spatialLine!= null)
+      else if (mapObject.spatialLine!= null && mapObject.spatialArea== null)
       { PolylineBuilder builder = new PolylineBuilder(MapObjects.VIEWER_CRS);
 
         for (int partIterator= 0; partIterator< mapObject.spatialLine.parts.size(); partIterator++)

@@ -63,6 +63,39 @@ namespace tests
             }
         }
 
+        /// <summary>
+        /// Sends the viewer's signal and waits until the plugin has fetched and drawn the layer again.
+        /// </summary>
+        internal static void Send(Signal<string> signal, string layer)
+        {
+            int redraws = Count("reason 'updated " + layer + "'");
+            signal.send("");
+            Until(() => Count("reason 'updated " + layer + "'") > redraws);
+            QueuedTask.Run(() => { }).Wait();
+        }
+
+        internal static int Count(string text) { return Log().Split(new[] { text }, StringSplitOptions.None).Length - 1; }
+
+        internal static Overlay[] Overlays() { return MapView.Active.Overlays; }
+
+        /// <summary>
+        /// A polygon in WGS84 over the corners (x, y) to (x + size, y + size).
+        /// </summary>
+        internal static MapObject Area(double x, double y, double size)
+        {
+            CoordinatePart ring = new CoordinatePart();
+            foreach (double[] p in new[] { new[] { x, y }, new[] { x + size, y }, new[] { x + size, y + size }, new[] { x, y + size } })
+                ring.points.add(Coordinate.fromXY("4326", p[0], p[1]));
+            CoordinatePath path = new CoordinatePath { crs = "4326" };
+            path.parts.add(ring);
+            return new MapObject { spatialArea = path, color = Color.fromRGBA(255, 0, 0, 255), fillColor = Color.fromRGBA(0, 255, 0, 128), lineWidth = 2 };
+        }
+
+        internal static MapObject Point(double x, double y, string label = null)
+        {
+            return new MapObject { spatialPoint = Coordinate.fromXY("4326", x, y), color = Color.fromRGBA(0, 0, 255, 255), fillColor = Color.fromRGBA(255, 255, 0, 255), symbolSize = 18, lineWidth = 9, label = label };
+        }
+
         internal static string Log()
         {
             using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(AppData, "arcgispro_3dmc_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))

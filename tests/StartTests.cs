@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 
 using ArcGIS.Desktop.Framework;
 using plugin_3dm_arcgispro;
@@ -21,6 +22,73 @@ namespace tests
             Assert.Equal("high", viewer.settings.get("viewer.quality"));
             Assert.Contains("Read configuration 'viewer.quality' value 'high'", Host.Log());
             Assert.Contains("Created ArcGIS plugin", Host.Log());
+        }
+
+        [Fact]
+        public void ModuleFromConfigDamlIsCurrentAndCanUnload()
+        {
+            Host.Start();
+
+            Assert.Same(FrameworkApplication.FindModule("plugin_3dm_arcgispro_Module"), Module1.Current);
+            Assert.True(FrameworkApplication.Close());
+        }
+
+        [Fact]
+        public void PickRequestMakesThePickToolCurrentAndCancelChangesNothing()
+        {
+            Viewer3DM viewer = Host.Start();
+            string tool = FrameworkApplication.CurrentTool;
+
+            viewer.onPickPositionCancelled.send("");
+            Assert.Equal(tool, FrameworkApplication.CurrentTool);
+            Assert.Contains("Got 'onPickPositionCancelled' signal", Host.Log());
+
+            viewer.onPickPositionRequested.send("");
+            Assert.Equal(ToolPickLocation.DAML_ID, FrameworkApplication.CurrentTool);
+            Assert.True(ToolPickLocation.INSTANCE.pickPositionMode);
+        }
+
+        [Fact]
+        public void AppStateIsWrittenAndHandedToTheNextStart()
+        {
+            Host.Start().onAppStateChanged.send("camera=1,2,3");
+            Assert.Equal("camera=1,2,3", File.ReadAllText(Path.Combine(Host.AppData, "arcgispro_3dmc_app_state.ini")));
+
+            Assert.Equal("camera=1,2,3", Host.Start(keepAppState: true).settings.get(Constants.STARTUP_APP_STATE));
+            Assert.Null(Host.Start().settings.get(Constants.STARTUP_APP_STATE));
+        }
+
+        [Fact]
+        public void RestartReconnectsAndFetchesAllFourLayers()
+        {
+            Viewer3DM viewer = Host.Start();
+            Host.Until(() => Host.Count("Requesting globals") == 1);
+            viewer.connected = false;
+            viewer.footprints.add(Host.Area(1, 1, 1));
+            viewer.fieldOfViews.add(Host.Area(3, 3, 1));
+            viewer.globals.add(Host.Point(5, 5));
+            viewer.measureState = new MeasureState();
+            viewer.measureState.mapObjects.add(Host.Point(6, 6));
+
+            Host.Click("ButtonPlugin");
+
+            Assert.True(viewer.connected);
+            Host.Until(() => Host.Overlays().Length == 4);
+        }
+
+        [Fact]
+        public void CloseStopsTheRefresh()
+        {
+            Viewer3DM viewer = Host.Start();
+            Host.Until(() => Host.Count("Requesting globals") == 1);
+
+            PluginArcGIS.INSTANCE.Close();
+            viewer.globals.add(Host.Point(5, 5));
+            viewer.onGlobalsChanged.send("");
+            Thread.Sleep(1000);
+
+            Assert.Equal(1, Host.Count("Requesting globals"));
+            Assert.Empty(Host.Overlays());
         }
     }
 }
