@@ -26,7 +26,10 @@ namespace ArcGIS.Desktop.Mapping
     {
         private readonly SpatialReference spatialReference;
 
-        internal Layer(string name, SpatialReference spatialReference) : base(name) { this.spatialReference = spatialReference; }
+        /// <summary>
+        /// Host side: a layer that is not a feature layer, such as a basemap.
+        /// </summary>
+        public Layer(string name, SpatialReference spatialReference) : base(name) { this.spatialReference = spatialReference; }
 
         public SpatialReference GetSpatialReference() { return spatialReference; }
     }
