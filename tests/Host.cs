@@ -45,12 +45,12 @@ namespace tests
         }
 
         /// <summary>
-        /// Clicks the button and waits until ArcGIS Pro's worker thread has done what the click queued.
+        /// Clicks the button and waits for what the click queued.
         /// </summary>
         internal static void Click(string button)
         {
             Assert.True(FrameworkApplication.Click("plugin_3dm_arcgispro_" + button));
-            QueuedTask.Run(() => { }).Wait();
+            Flush();
         }
 
         internal static void Until(Func<bool> condition)
@@ -71,8 +71,13 @@ namespace tests
             int redraws = Count("reason 'updated " + layer + "'");
             signal.send("");
             Until(() => Count("reason 'updated " + layer + "'") > redraws);
-            QueuedTask.Run(() => { }).Wait();
+            Flush();
         }
+
+        /// <summary>
+        /// Waits until ArcGIS Pro's worker thread has done what was queued so far.
+        /// </summary>
+        internal static void Flush() { QueuedTask.Run(() => { }).Wait(); }
 
         internal static int Count(string text) { return Log().Split(new[] { text }, StringSplitOptions.None).Length - 1; }
 

@@ -2,7 +2,6 @@ using System.Linq;
 
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using plugin_3dm_arcgispro;
 using renvalio.mapping3d.sdk.viewer;
@@ -45,7 +44,7 @@ namespace tests
             Host.Send(viewer.onFieldOfViewsChanged, "field-of-views");
 
             Overlay overlay = Assert.Single(Host.Overlays());
-            Assert.Equal(4, ((Polyline)overlay.Geometry).PointCount);
+            Assert.Equal(3, ((Polyline)overlay.Geometry).Parts[0].Count);
             CIMStroke stroke = (CIMStroke)((CIMLineSymbol)overlay.Symbol.Symbol).SymbolLayers[0];
             Assert.Equal(2, stroke.Width);
             Assert.Equal(100, stroke.Color.Alpha);
@@ -103,13 +102,13 @@ namespace tests
             Viewer3DM viewer = Host.Start();
             Bounds bounds = new Bounds("4326");
             viewer.onZoomToExtent.send(bounds);
-            QueuedTask.Run(() => { }).Wait();
+            Host.Flush();
             Assert.Equal(1000000, MapView.Active.Extent.XMax);
 
             bounds.addXY(1, 2);
             bounds.addXY(2, 1);
             viewer.onZoomToExtent.send(bounds);
-            QueuedTask.Run(() => { }).Wait();
+            Host.Flush();
 
             Envelope extent = MapView.Active.Extent;
             Assert.Equal(111319.49, extent.XMin, 2);

@@ -180,8 +180,6 @@ namespace ArcGIS.Core.Geometry
             }
         }
 
-        public int PointCount { get { return points.Sum(part => part.Count); } }
-
         internal override IEnumerable<Coordinate3D> Coordinates { get { return points.SelectMany(part => part); } }
     }
 
