@@ -211,6 +211,7 @@ namespace plugin_3dm_arcgispro
           }
         }
       }
+      else if (this.recycledGeometryOverlay!= null) { this.recycledGeometryOverlay.Dispose(); this.recycledGeometryOverlay= null; }
 
       if (this.labelGraphic!= null)
       { if (this.labelOverlay== null) this.labelOverlay= this.mapView.AddOverlay(this.labelGraphic);

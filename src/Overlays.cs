@@ -171,12 +171,16 @@ namespace plugin_3dm_arcgispro
                     if (mapMember is FeatureLayer)
                     {
                         FeatureLayer featureLayer = (FeatureLayer)mapMember;
-                        RowCursor selection = featureLayer.GetSelection().Search(null, true);
-                        while (selection.MoveNext())
+                        using (RowCursor selection = featureLayer.GetSelection().Search(null, true))
                         {
-                            Feature feature = (Feature)selection.Current;
-                            Message.WriteLine("Adding selected feature " + feature.GetObjectID() + " of '" + featureLayer.Name + "'");
-                            createMapObjects(featureLayer, feature, featureLayer.Name, mapObjects);
+                            while (selection.MoveNext())
+                            {
+                                using (Feature feature = (Feature)selection.Current)
+                                {
+                                    Message.WriteLine("Adding selected feature " + feature.GetObjectID() + " of '" + featureLayer.Name + "'");
+                                    createMapObjects(featureLayer, feature, featureLayer.Name, mapObjects);
+                                }
+                            }
                         }
                     }
                 }

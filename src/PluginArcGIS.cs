@@ -88,8 +88,8 @@ namespace plugin_3dm_arcgispro
                 viewerHost.InitializeViewer(this, settingsMap);
                 Message.WriteLine("Initialized viewer");
                 
-                // Handlers are attached before StartViewer, so signals sent during startup are not
-                // missed.
+                // Handlers are attached before StartViewer. A layer signal sent during startup,
+                // before the updaters exist, is dropped: their first poll fetches every layer anyway.
                 getViewer().onAppStateChanged.SignalEvent += OnAppStateChanged;
                 getViewer().onFootprintsChanged.SignalEvent += OnFootprintsChanged;
                 getViewer().onFieldOfViewsChanged.SignalEvent += OnFieldOfViewsChanged;
@@ -151,7 +151,7 @@ namespace plugin_3dm_arcgispro
 
         public void Close()
         {
-            refreshTimer.Stop();
+            refreshTimer?.Stop();
         }
 
         String SDKViewerApplication3DM.GetApplicationName()
@@ -220,9 +220,9 @@ namespace plugin_3dm_arcgispro
 
             Message.WriteLine("Writing app state (size " + appState.Length + ") to '" + stateFile + "'");
             FileStream stream = new FileStream(stateFile, FileMode.Create);
-            // Each char is cast to one byte, so only characters up to U+00FF survive unchanged.
-            // Higher characters lose their upper bits.
-            for (int n = 0; n < appState.Length; n++) stream.WriteByte((byte)appState[n]);
+            // Written as UTF-8, the encoding in which readApplicationStateFile reads it back.
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(appState);
+            stream.Write(bytes, 0, bytes.Length);
             stream.Close();
         }
 
@@ -235,25 +235,25 @@ namespace plugin_3dm_arcgispro
         private void OnFootprintsChanged(string message)
         {
             Message.WriteLine("Got 'onFootprintsChanged' signal");
-            footprintUpdater.updatedMapCanvas();
+            footprintUpdater?.updatedMapCanvas();
         }
 
         private void OnFieldOfViewsChanged(string message)
         {
             Message.WriteLine("Got 'onFieldOfViewsChanged' signal");
-            fieldOfViewUpdater.updatedViews();
+            fieldOfViewUpdater?.updatedViews();
         }
 
         private void OnMeasureStateChanged(string message)
         {
             Message.WriteLine("Got 'onMeasureStateChanged' signal");
-            measurementUpdater.updatedMeasurement();
+            measurementUpdater?.updatedMeasurement();
         }
 
         private void OnGlobalsChanged(string message)
         {
             Message.WriteLine("Got 'onGlobalsChanged' signal");
-            globalUpdater.updatedGlobals();
+            globalUpdater?.updatedGlobals();
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using com.nordenia.tool.message;
 using renvalio.mapping3d.sdk.viewer;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace plugin_3dm_arcgispro {
@@ -92,12 +93,16 @@ namespace plugin_3dm_arcgispro {
       Message.WriteLine("Found attribute '" + field.Name + "' type " + field.FieldType + " for value '" + propertyValue + "'");
 
       object propertyObject = null;
-      if (field.FieldType == FieldType.String) propertyObject = propertyValue; 
-      else if (field.FieldType == FieldType.Double) propertyObject = Convert.ToDouble(propertyValue);
-      else if (field.FieldType == FieldType.Single) propertyObject = Convert.ToSingle(propertyValue);
-      else if (field.FieldType == FieldType.Integer) propertyObject = (int)Convert.ToDouble(propertyValue);
-      else if (field.FieldType == FieldType.SmallInteger) propertyObject = (int)Convert.ToDouble(propertyValue);
-      else Message.WriteLine("Attribute type not supported");
+      try {
+        if (field.FieldType == FieldType.String) propertyObject = propertyValue; 
+        else if (field.FieldType == FieldType.Double) propertyObject = Convert.ToDouble(propertyValue, CultureInfo.InvariantCulture);
+        else if (field.FieldType == FieldType.Single) propertyObject = Convert.ToSingle(propertyValue, CultureInfo.InvariantCulture);
+        else if (field.FieldType == FieldType.Integer) propertyObject = (int)Convert.ToDouble(propertyValue, CultureInfo.InvariantCulture);
+        else if (field.FieldType == FieldType.SmallInteger) propertyObject = (int)Convert.ToDouble(propertyValue, CultureInfo.InvariantCulture);
+        else Message.WriteLine("Attribute type not supported");
+      } catch(FormatException) {
+        Message.WriteLine("Attribute value is not a number");
+      }
 
       if(propertyObject != null) {
         // Keyed by the field's own name, so a later call for the same field overwrites an earlier
@@ -108,8 +113,9 @@ namespace plugin_3dm_arcgispro {
 
     internal void doSaveMeasurement(MapView mapView) {
       Message.WriteLine("Adding the measurement to the current layer");
-      // measureState is written by the background poll, so this uses whatever state the last
-      // successful request returned.
+      // measureState is written by the background poll, so this reads it once and uses whatever
+      // state the last successful request returned.
+      MeasureState measureState = this.measureState;
       if(measureState == null) { Message.WriteLine("There is no current measurement"); return; }
 
       if(measureState.properties != null) {

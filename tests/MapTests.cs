@@ -202,6 +202,12 @@ namespace tests
 
             Assert.Same(first, Assert.Single(Host.Overlays()));
             Assert.IsType<Polygon>(first.Geometry);
+
+            mapObjects = new AList<MapObject>(MapObject.TYPE);
+            mapObjects.add(new MapObject());
+            layer.update(mapObjects);
+            layer.updateMapView(MapView.Active);
+            Assert.Empty(Host.Overlays());
         }
     }
 }

@@ -2,6 +2,8 @@ using System.IO;
 using System.Threading;
 
 using ArcGIS.Desktop.Framework;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
+using com.nordenia.tool.message;
 using plugin_3dm_arcgispro;
 using renvalio.mapping3d.sdk.viewer;
 using Xunit;
@@ -22,6 +24,40 @@ namespace tests
             Assert.Equal("high", viewer.settings.get("viewer.quality"));
             Assert.Contains("Read configuration 'viewer.quality' value 'high'", Host.Log());
             Assert.Contains("Created ArcGIS plugin", Host.Log());
+        }
+
+        [Fact]
+        public void LayerSignalsWhileTheViewerStartsDoNotStopTheStart()
+        {
+            Viewer3DM.OnStart = starting =>
+            {
+                starting.globals.add(Host.Point(1, 1));
+                foreach (Signal<string> signal in new[] { starting.onFootprintsChanged, starting.onFieldOfViewsChanged, starting.onMeasureStateChanged, starting.onGlobalsChanged }) signal.send("");
+            };
+            try { Host.Start(); }
+            finally { Viewer3DM.OnStart = null; }
+
+            Assert.Contains("Created ArcGIS plugin", Host.Log());
+            Host.Until(() => Host.Overlays().Length == 1);
+        }
+
+        [Fact]
+        public void ClicksQueuedBeforeThePluginExistsCreateOnlyOne()
+        {
+            Host.Start();
+            PluginArcGIS.INSTANCE.Close();
+            PluginArcGIS.INSTANCE = null;
+            Message.setLogFile(null);
+            ManualResetEventSlim worker = new ManualResetEventSlim();
+            QueuedTask.Run(() => worker.Wait());
+
+            FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonPlugin");
+            FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonPlugin");
+            worker.Set();
+            Host.Flush();
+
+            Assert.Equal(1, Host.Count("Creating ArcGIS plugin"));
+            Assert.True(PluginArcGIS.INSTANCE.isReady());
         }
 
         [Fact]
@@ -51,10 +87,10 @@ namespace tests
         [Fact]
         public void AppStateIsWrittenAndHandedToTheNextStart()
         {
-            Host.Start().onAppStateChanged.send("camera=1,2,3");
-            Assert.Equal("camera=1,2,3", File.ReadAllText(Path.Combine(Host.AppData, "arcgispro_3dmc_app_state.ini")));
+            Host.Start().onAppStateChanged.send("camera=1,2,3;place=Zürich€");
+            Assert.Equal("camera=1,2,3;place=Zürich€", File.ReadAllText(Path.Combine(Host.AppData, "arcgispro_3dmc_app_state.ini")));
 
-            Assert.Equal("camera=1,2,3", Host.Start(keepAppState: true).settings.get(Constants.STARTUP_APP_STATE));
+            Assert.Equal("camera=1,2,3;place=Zürich€", Host.Start(keepAppState: true).settings.get(Constants.STARTUP_APP_STATE));
             Assert.Null(Host.Start().settings.get(Constants.STARTUP_APP_STATE));
         }
 

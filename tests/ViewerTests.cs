@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 using ArcGIS.Core.CIM;
@@ -68,6 +69,8 @@ namespace tests
             FeatureLayer lines = new FeatureLayer("Lines", esriGeometryType.esriGeometryPolyline, Host.Mercator, fields);
             FeatureLayer areas = new FeatureLayer("Areas", esriGeometryType.esriGeometryPolygon, Host.Mercator, fields);
             Viewer3DM viewer = Host.Start("default.attribute.value.NAME = survey\ndefault.attribute.value.OWNER = city\n", false, points, lines, areas);
+            // Values are plain numbers with a dot whatever the user's culture; one that is not a number is skipped.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             MapObject line = Host.Area(1, 1, 1);
             line.spatialLine = line.spatialArea;
             line.spatialArea = null;
@@ -76,7 +79,7 @@ namespace tests
             {
                 viewer.measureState = new MeasureState();
                 viewer.measureState.mapObjects.add(save.Item2);
-                foreach (string[] property in new[] { new[] { "HEIGHT", "12.5" }, new[] { "AREA", "3.25" }, new[] { "COUNT", "7.9" }, new[] { "LEVEL", "2" }, new[] { "OWNER", "x" } })
+                foreach (string[] property in new[] { new[] { "HEIGHT", "12.5" }, new[] { "AREA", "3.25" }, new[] { "COUNT", "7.9" }, new[] { "LEVEL", "2" }, new[] { "LEVEL", "n/a" }, new[] { "OWNER", "x" } })
                     viewer.measureState.properties.add(new MeasureProperty { name = property[0], value = property[1] });
                 Host.Send(viewer.onMeasureStateChanged, "measurement");
                 MapView.Active.SelectLayers(save.Item1);
@@ -92,6 +95,7 @@ namespace tests
                 Assert.Equal(111319.49, feature.GetShape().Extent.XMin, 2);
                 Assert.Equal(new object[] { "survey", 12.5, 3.25f, 7, 2, null }, new[] { feature["NAME"], feature["HEIGHT"], feature["AREA"], feature["COUNT"], feature["LEVEL"], feature["OWNER"] });
             }
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
 
         private static void Refused(FeatureLayer layer, string reason)

@@ -36,7 +36,7 @@ namespace ArcGIS.Core.Data
         public IReadOnlyList<Field> GetFields() { return fields; }
     }
 
-    public class Row
+    public class Row : IDisposable
     {
         private readonly long objectId;
         private readonly Dictionary<string, object> values;
@@ -50,6 +50,11 @@ namespace ArcGIS.Core.Data
         public long GetObjectID() { return objectId; }
 
         public object this[string fieldName] { get { object value; values.TryGetValue(fieldName, out value); return value; } }
+
+        /// <summary>
+        /// A row held in memory has no handle to release.
+        /// </summary>
+        public void Dispose() { }
     }
 
     public class Feature : Row
@@ -61,7 +66,7 @@ namespace ArcGIS.Core.Data
 
     public class QueryFilter { }
 
-    public class RowCursor
+    public class RowCursor : IDisposable
     {
         private readonly IEnumerator<Row> rows;
 
@@ -70,6 +75,8 @@ namespace ArcGIS.Core.Data
         public bool MoveNext() { return rows.MoveNext(); }
 
         public Row Current { get { return rows.Current; } }
+
+        public void Dispose() { rows.Dispose(); }
     }
 
     /// <summary>

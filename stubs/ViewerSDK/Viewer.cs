@@ -27,7 +27,11 @@ namespace renvalio.mapping3d.sdk
             Viewer3DM.Current = viewer;
         }
 
-        public void StartViewer() { viewer.connected = true; }
+        public void StartViewer()
+        {
+            viewer.connected = true;
+            if (Viewer3DM.OnStart != null) Viewer3DM.OnStart(viewer);
+        }
 
         public bool isViewerReady() { return viewer != null && viewer.connected; }
 
@@ -59,6 +63,11 @@ namespace renvalio.mapping3d.sdk.viewer
         /// The viewer that was initialized last, for the person at the viewer.
         /// </summary>
         public static Viewer3DM Current;
+
+        /// <summary>
+        /// What the person at the viewer does while it starts, such as sending signals.
+        /// </summary>
+        public static Action<Viewer3DM> OnStart;
 
         public readonly Signal<string> onAppStateChanged = new Signal<string>();
         public readonly Signal<string> onFootprintsChanged = new Signal<string>();
