@@ -32,6 +32,16 @@ namespace tests
         /// </summary>
         internal static Viewer3DM Start(string config = "", bool keepAppState = false, params Layer[] layers)
         {
+            Reset(config, keepAppState, layers);
+            Click("ButtonPlugin");
+            return Viewer3DM.Current;
+        }
+
+        /// <summary>
+        /// Stops the running plugin and sets up the config file, the app state and the map for the next start.
+        /// </summary>
+        internal static void Reset(string config = "", bool keepAppState = false, params Layer[] layers)
+        {
             if (!loaded) FrameworkApplication.LoadAddIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.daml"));
             loaded = true;
             if (PluginArcGIS.INSTANCE != null) PluginArcGIS.INSTANCE.Close();
@@ -40,8 +50,6 @@ namespace tests
             File.WriteAllText("C:\\plugins\\plugin_arcpro.ini", config);
             if (!keepAppState) File.Delete(Path.Combine(AppData, "arcgispro_3dmc_app_state.ini"));
             MapView.Active = new MapView(new Map(Mercator, layers), new Envelope(0, 0, 1000000, 1000000, Mercator), 1000, 1000);
-            Click("ButtonPlugin");
-            return Viewer3DM.Current;
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Threading;
 
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
-using com.nordenia.tool.message;
 using plugin_3dm_arcgispro;
 using renvalio.mapping3d.sdk.viewer;
 using Xunit;
@@ -44,10 +43,7 @@ namespace tests
         [Fact]
         public void ClicksQueuedBeforeThePluginExistsCreateOnlyOne()
         {
-            Host.Start();
-            PluginArcGIS.INSTANCE.Close();
-            PluginArcGIS.INSTANCE = null;
-            Message.setLogFile(null);
+            Host.Reset();
             ManualResetEventSlim worker = new ManualResetEventSlim();
             QueuedTask.Run(() => worker.Wait());
 
