@@ -98,8 +98,8 @@ namespace plugin_3dm_arcgispro
       CIMColor fillColor = ColorFactory.Instance.CreateRGBColor(fc.red, fc.green, fc.blue, ConvertAlpha(fc.alpha));
                                                         
       CIMStroke stroke= SymbolFactory.Instance.ConstructStroke(strokeColor, this.mapObject.lineWidth, SimpleLineStyle.Solid);
-      CIMPolygonSymbol pointSymbol= SymbolFactory.Instance.ConstructPolygonSymbol(fillColor, SimpleFillStyle.Solid, stroke);
-      this.geometrySymbol = pointSymbol.MakeSymbolReference();
+      CIMPolygonSymbol polygonSymbol= SymbolFactory.Instance.ConstructPolygonSymbol(fillColor, SimpleFillStyle.Solid, stroke);
+      this.geometrySymbol = polygonSymbol.MakeSymbolReference();
     }
 
     private void CreateLine()
@@ -150,8 +150,8 @@ namespace plugin_3dm_arcgispro
       CIMColor fillColor = ColorFactory.Instance.CreateRGBColor(fc.red, fc.green, fc.blue, ConvertAlpha(fc.alpha));
                                                         
       CIMStroke stroke= SymbolFactory.Instance.ConstructStroke(strokeColor, this.mapObject.lineWidth, SimpleLineStyle.Solid);
-      CIMPolygonSymbol pointSymbol= SymbolFactory.Instance.ConstructPolygonSymbol(fillColor, SimpleFillStyle.Solid, stroke);
-      this.geometrySymbol = pointSymbol.MakeSymbolReference();
+      CIMPolygonSymbol polygonSymbol= SymbolFactory.Instance.ConstructPolygonSymbol(fillColor, SimpleFillStyle.Solid, stroke);
+      this.geometrySymbol = polygonSymbol.MakeSymbolReference();
     }
 
 
