@@ -61,7 +61,7 @@ namespace plugin_3dm_arcgispro
                 Message.WriteLine("Start time " + DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss"));
                 Message.WriteLine("Machine name is '" + Environment.MachineName + "'");
 
-                MapView mapView = getMapView();
+                getMapView();
 
                 // Both spatial references must exist before any updater or tool projects geometry,
                 // which is why they are built before the viewer starts.

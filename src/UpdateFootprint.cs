@@ -53,7 +53,7 @@ namespace plugin_3dm_arcgispro {
       lastRequestTime = now;
 
       // Runs off the calling thread because waitFor() blocks until the viewer answers.
-      Task task = Task.Run(() => update());
+      Task.Run(() => update());
     }
 
     void update() {

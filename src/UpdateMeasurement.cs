@@ -56,7 +56,7 @@ namespace plugin_3dm_arcgispro {
       isUpdating = true;
       lastRequestTime = now;
 
-      Task task = Task.Run(() => update());
+      Task.Run(() => update());
     }
 
     void update() {
