@@ -87,14 +87,14 @@ static class Program
         long parcelId = AddFeature(parcels, parcel.ToGeometry(), "parcel 1");
         MapView.Active = new MapView(new Map(Mercator, points, parcels), new Envelope(0, 0, 1200000, 1200000, Mercator), 1000, 1000);
 
-        Console.WriteLine("J1 start: click ButtonPlugin");
+        Console.WriteLine("Start: click ButtonPlugin");
         FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonPlugin");
         Wait("the viewer", () => Viewer3DM.Current != null && Viewer3DM.Current.connected);
         Viewer3DM viewer = Viewer3DM.Current;
         Console.WriteLine("  the viewer '" + viewer.applicationName + "' started with settings "
             + string.Join(", ", viewer.settings.listKeys().toArray().Select(key => key + "=" + viewer.settings.get(key))));
 
-        Console.WriteLine("J3-J6: the viewer has two footprints (one far outside the map), a field of view, a global and a point measurement");
+        Console.WriteLine("The viewer has two footprints (one far outside the map), a field of view, a global and a point measurement");
         viewer.footprints.add(Area(1, 1, 1, "footprint inside"));
         viewer.footprints.add(Area(60, 60, 1, "footprint outside"));
         viewer.fieldOfViews.add(Area(3, 3, 0.5, null));
@@ -110,10 +110,10 @@ static class Program
         Wait("the overlays", () => MapView.Active.Overlays.Length == 6);
         PrintOverlays("  the viewer's objects");
 
-        Console.WriteLine("J7 hide the layers: click ButtonFootprints (its WPF icons don't load under Mono; the tests hide and show the layers)");
+        Console.WriteLine("Hide the layers: click ButtonFootprints (its WPF icons don't load under Mono; the tests hide and show the layers)");
         FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonFootprints");
 
-        Console.WriteLine("J13 the viewer zooms the map to 1..2 degrees");
+        Console.WriteLine("The viewer zooms the map to 1..2 degrees");
         Bounds bounds = new Bounds(Constants.CRS_WGS84);
         bounds.addXY(1, 1);
         bounds.addXY(2, 2);
@@ -121,7 +121,7 @@ static class Program
         Wait("the zoom", () => MapView.Active.Extent.XMax < 1000000);
         Console.WriteLine("  map extent " + Describe(MapView.Active.Extent));
 
-        Console.WriteLine("J9 send the selection: a pole and a parcel selected, click ButtonOverlays");
+        Console.WriteLine("Send the selection: a pole and a parcel selected, click ButtonOverlays");
         points.Select(pole);
         parcels.Select(parcelId);
         FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonOverlays");
@@ -130,7 +130,7 @@ static class Program
             Console.WriteLine("  viewer overlay '" + mapObject.objectId + "': " + (mapObject.spatialPoint != null ? mapObject.spatialPoint.asWKT() : mapObject.spatialArea.asPolygonWKT()));
         Console.WriteLine("  map selection left: " + MapView.Active.Map.GetSelection().Count + " layers");
 
-        Console.WriteLine("J8 save the measurement: the Poles layer selected, click ButtonMeasurements");
+        Console.WriteLine("Save the measurement: the Poles layer selected, click ButtonMeasurements");
         MapView.Active.SelectLayers(points);
         FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonMeasurements");
         Wait("the saved feature", () => { RowCursor c = points.GetTable().Search(null, false); c.MoveNext(); return c.MoveNext(); });
@@ -141,17 +141,17 @@ static class Program
             Console.WriteLine("  Poles feature " + feature.GetObjectID() + ": " + Describe(feature.GetShape()) + " NAME=" + feature["NAME"] + " STATUS=" + feature["STATUS"] + " HEIGHT=" + feature["HEIGHT"]);
         }
 
-        Console.WriteLine("J12 the viewer asks for a pick position");
+        Console.WriteLine("The viewer asks for a pick position");
         viewer.onPickPositionRequested.send("");
         Console.WriteLine("  current tool: " + FrameworkApplication.CurrentTool);
         viewer.onPickPositionCancelled.send("");
 
-        Console.WriteLine("J14 the viewer's app state changes");
+        Console.WriteLine("The viewer's app state changes");
         viewer.onAppStateChanged.send("camera=1,2,3");
         string stateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ExampleVendor", "arcgispro_3dmc_app_state.ini");
         Console.WriteLine("  state file holds '" + File.ReadAllText(stateFile) + "'");
 
-        Console.WriteLine("J2 the viewer was closed; click ButtonPlugin again");
+        Console.WriteLine("The viewer was closed; click ButtonPlugin again");
         viewer.connected = false;
         viewer.globals.add(Point(6, 6, "new global"));
         FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonPlugin");
@@ -159,9 +159,9 @@ static class Program
         Console.WriteLine("  viewer connected: " + viewer.connected);
         PrintOverlays("  after the restart");
 
-        Console.WriteLine("J10 help: click ButtonHelp");
+        Console.WriteLine("Help: click ButtonHelp");
         FrameworkApplication.Click("plugin_3dm_arcgispro_ButtonHelp");
 
-        Console.WriteLine("J15 closing ArcGIS Pro: modules can unload: " + FrameworkApplication.Close());
+        Console.WriteLine("Closing ArcGIS Pro: modules can unload: " + FrameworkApplication.Close());
     }
 }
